@@ -43,7 +43,7 @@ namespace MuninMap.Live
                     UnityEngine.Random.InitState((int)(t / Math.Max(1L, m.m_environmentDuration)));
                     env = m.SelectWeightedEnvironment(available);
                     bool ashlands = WorldGenerator.IsAshlands(pos.x, pos.z);
-                    bool deepnorth = WorldGenerator.IsDeepnorth(pos.x, pos.y);
+                    bool deepnorth = WorldGenerator.IsDeepnorth(pos.x, pos.z);
                     // The override flags beat the weighted pick, and the last matching entry in
                     // the list wins.
                     foreach (EnvEntry e in available)

@@ -1,0 +1,158 @@
+// Stand-in for the game's VisEquipment: the body model and skin of a character, and the copies of its items' attach
+// points hung under its joints.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class VisEquipment : MonoBehaviour
+{
+    public class PlayerModel
+    {
+        public Mesh m_mesh;
+        public Material m_baseMaterial;
+    }
+
+    public PlayerModel[] m_models = new PlayerModel[0];
+    public int m_modelIndex;
+    public Vector3 m_skinColor = Vector3.one, m_hairColor = Vector3.one;
+    public SkinnedMeshRenderer m_bodyModel;
+    public Transform m_helmet, m_rightHand, m_leftHand, m_backShield, m_backMelee;
+    public List<GameObject> m_shoulderItemInstances;
+    public GameObject m_leftItemInstance, m_leftBackItemInstance;
+
+    private enum Slot { Hair, Beard, Helmet, Chest, Legs, Shoulder, Utility, Trinket, Right, Left, RightBack, LeftBack }
+    private const int Slots = 12;
+
+    // What is set, what is shown and the copies made. A copy of this component made by Instantiate
+    // shares the object, so it is owned and renewed when another component meets it.
+    private sealed class State
+    {
+        public VisEquipment owner;
+        public readonly int[] hash = new int[Slots], variant = new int[Slots], shownHash = new int[Slots], shownVariant = new int[Slots];
+        public readonly List<GameObject>[] copies = new List<GameObject>[Slots];
+        public int bodyModel = -1, bodyChest, bodyLegs;
+        public Vector3 bodySkin, hair;
+    }
+    private State state;
+    private State S => state != null && state.owner == this ? state : (state = new State { owner = this });
+
+    // The last int of the setters is accepted and not used.
+    public void SetHairItem(int hash) { Set(Slot.Hair, hash, 0); }
+    public void SetBeardItem(int hash) { Set(Slot.Beard, hash, 0); }
+    public void SetHelmetItem(int hash) { Set(Slot.Helmet, hash, 0); }
+    public void SetChestItem(int hash) { Set(Slot.Chest, hash, 0); }
+    public void SetLegItem(int hash) { Set(Slot.Legs, hash, 0); }
+    public void SetShoulderItem(int hash, int variant, int unused) { Set(Slot.Shoulder, hash, variant); }
+    public void SetUtilityItem(int hash) { Set(Slot.Utility, hash, 0); }
+    public void SetRightItem(int hash, int unused) { Set(Slot.Right, hash, 0); }
+    public void SetLeftItem(int hash, int variant, int unused) { Set(Slot.Left, hash, variant); }
+    public void SetRightBackItem(int hash, int unused) { Set(Slot.RightBack, hash, 0); }
+    public void SetLeftBackItem(int hash, int variant, int unused) { Set(Slot.LeftBack, hash, variant); }
+    public void SetTrinketItem(string name) { Set(Slot.Trinket, string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode(), 0); }
+
+    private void Set(Slot slot, int hash, int variant) { S.hash[(int)slot] = hash; S.variant[(int)slot] = variant; }
+
+    // Applies what the setters changed since the last call; unchanged slots keep their copies.
+    public void UpdateVisuals()
+    {
+        var s = S;
+        UpdateBody(s);
+        var hairChanged = s.hair != m_hairColor;
+        s.hair = m_hairColor;
+        for (var i = 0; i < Slots; i++)
+        {
+            if (s.hash[i] == s.shownHash[i] && s.variant[i] == s.shownVariant[i] && !(hairChanged && i <= (int)Slot.Beard)) continue;
+            if (s.copies[i] != null) foreach (var c in s.copies[i]) if (c != null) DestroyImmediate(c);
+            s.shownHash[i] = s.hash[i];
+            s.shownVariant[i] = s.variant[i];
+            s.copies[i] = Hang((Slot)i, s.hash[i]);
+        }
+        m_shoulderItemInstances = s.copies[(int)Slot.Shoulder];
+        m_leftItemInstance = First(s.copies[(int)Slot.Left]);
+        m_leftBackItemInstance = First(s.copies[(int)Slot.LeftBack]);
+    }
+
+    private static GameObject First(List<GameObject> l) => l != null && l.Count > 0 ? l[0] : null;
+
+    private static ItemDrop.ItemData.SharedData Item(int hash)
+    {
+        var prefab = hash == 0 || ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(hash);
+        return prefab != null ? prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
+    }
+
+    // The chosen model's mesh, and a copy of its material with the skin colour and the worn chest and leg sheets.
+    private void UpdateBody(State s)
+    {
+        if (m_bodyModel == null || m_models == null || m_models.Length == 0) return;
+        var idx = Mathf.Clamp(m_modelIndex, 0, m_models.Length - 1);
+        int chest = s.hash[(int)Slot.Chest], legs = s.hash[(int)Slot.Legs];
+        if (idx == s.bodyModel && chest == s.bodyChest && legs == s.bodyLegs && m_skinColor == s.bodySkin) return;
+        s.bodyModel = idx; s.bodyChest = chest; s.bodyLegs = legs; s.bodySkin = m_skinColor;
+        var model = m_models[idx];
+        m_bodyModel.sharedMesh = model.m_mesh;
+        if (model.m_baseMaterial == null) return;
+        var mat = new Material(model.m_baseMaterial);
+        mat.SetColor("_SkinColor", new Color(m_skinColor.x, m_skinColor.y, m_skinColor.z));
+        Sheet(mat, chest, "_ChestTex");
+        Sheet(mat, legs, "_LegsTex");
+        m_bodyModel.sharedMaterial = mat;
+    }
+
+    private static void Sheet(Material mat, int hash, string prop)
+    {
+        var armour = Item(hash)?.m_armorMaterial;
+        var tex = armour != null && armour.HasProperty(prop) ? armour.GetTexture(prop) : null;
+        if (tex != null) mat.SetTexture(prop, tex);
+    }
+
+    private Transform Joint(Slot slot)
+    {
+        switch (slot)
+        {
+            case Slot.Hair: case Slot.Beard: case Slot.Helmet: return m_helmet;
+            case Slot.Right: return m_rightHand;
+            case Slot.Left: return m_leftHand;
+            case Slot.RightBack: return m_backMelee;
+            case Slot.LeftBack: return m_backShield;
+            default: return null;
+        }
+    }
+
+    // Copies the item's "attach" child under the slot's joint (the root when it has none), and every
+    // "attach_skin..." child under the root.
+    private List<GameObject> Hang(Slot slot, int hash)
+    {
+        var list = new List<GameObject>();
+        var prefab = hash == 0 || ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(hash);
+        if (prefab == null) return list;
+        var joint = Joint(slot);
+        if (joint == null) joint = transform;
+        var attach = prefab.transform.Find("attach");
+        if (attach != null) list.Add(Instantiate(attach.gameObject, joint));
+        for (var i = 0; i < prefab.transform.childCount; i++)
+        {
+            var c = prefab.transform.GetChild(i);
+            if (c.name.StartsWith("attach_skin", StringComparison.Ordinal)) list.Add(Instantiate(c.gameObject, transform));
+        }
+        if (slot == Slot.Hair || slot == Slot.Beard) foreach (var g in list) Tint(g);
+        return list;
+    }
+
+    // Hair and beard materials that take a skin colour get copies coloured by the hair colour.
+    private void Tint(GameObject go)
+    {
+        var col = new Color(m_hairColor.x, m_hairColor.y, m_hairColor.z);
+        foreach (var r in go.GetComponentsInChildren<Renderer>(true))
+        {
+            var mats = r.sharedMaterials;
+            if (mats == null) continue;
+            for (var i = 0; i < mats.Length; i++)
+                if (mats[i] != null && mats[i].HasProperty("_SkinColor"))
+                {
+                    mats[i] = new Material(mats[i]);
+                    mats[i].SetColor("_SkinColor", col);
+                }
+            r.sharedMaterials = mats;
+        }
+    }
+}
