@@ -181,7 +181,9 @@ namespace Host
         private static GameObject Item(List<GameObject> items, string name, ItemDrop.ItemData.ItemType type,
             ItemDrop.ItemData.AnimationState anim, Material armour = null)
         {
+            // Prefabs are not in the scene: their behaviours don't run, only the copies' do.
             var go = new GameObject(name);
+            go.SetActive(false);
             var shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = name; shared.m_itemType = type; shared.m_animationState = anim; shared.m_armorMaterial = armour;
             items.Add(go);
@@ -193,7 +195,7 @@ namespace Host
             var T = ItemDrop.ItemData.ItemType.Customization;
             var A = ItemDrop.ItemData.AnimationState.Unarmed;
             var hairMat = Mat("PlayerHair_mat", "Custom/Hair", ("_MainTex", Sheet("hair_d", 64, 64)), ("_SkinColor", Color.white));
-            Saved("PlayerHair_mat", ("#_Cutoff", 0.5f));
+            Saved("PlayerHair_mat", ("_Cutoff", 0.5f));
             Part(Item(items, "Hair1", T, A), "hair", Box("hair_short", new Vector3(0.3f, 0.12f, 0.3f), new Vector3(0f, 0.12f, 0f)), hairMat);
             Part(Item(items, "Hair3", T, A), "hair", Box("hair_long", new Vector3(0.32f, 0.35f, 0.32f), new Vector3(0f, 0f, -0.05f)), hairMat);
             Part(Item(items, "Beard2", T, A), "beard", Box("beard_full", new Vector3(0.2f, 0.15f, 0.1f), new Vector3(0f, -0.12f, 0.12f)), hairMat);
@@ -217,7 +219,7 @@ namespace Host
                 Mat("SwordIron_mat", "Standard", ("_MainTex", Sheet("SwordIron_d", 64, 64)), ("_Color", Color.white)));
             Part(sword, "glow", Box("sword_iron_glow", new Vector3(0.07f, 0.8f, 0.03f), new Vector3(0f, 0.5f, 0f)),
                 Mat("SwordIron_glow", "Unlit/WeaponGlow", ("_Color", Color.white), ("_ScrollSpeed", 0.25f), ("_CurlTex", new Texture2D(64, 64) { name = "curlnoise" })));
-            Saved("SwordIron_glow", ("_Color", new Color(0.3f, 0.7f, 1f, 0.8f)), ("#_ScrollSpeed", 0.4f), ("#_CurlStrength", 0.08f),
+            Saved("SwordIron_glow", ("_Color", new Color(0.3f, 0.7f, 1f, 0.8f)), ("_ScrollSpeed", 0.4f), ("_CurlStrength", 0.08f),
                 ("_EdgeFading", new Color(0.1f, 0.9f, 0f, 1f)));
 
             var torch = Item(items, "Torch", ItemDrop.ItemData.ItemType.Torch, ItemDrop.ItemData.AnimationState.Torch);
@@ -256,7 +258,7 @@ namespace Host
             var r = go.AddComponent<ParticleSystemRenderer>();
             r.renderMode = ParticleSystemRenderMode.Billboard;
             r.sharedMaterial = Mat("flame_mat", "Particles/Standard Unlit", ("_MainTex", Sheet("flame_d", 64, 64)), ("_TintColor", Color.white));
-            Saved("flame_mat", ("#_Mode", 4f), ("_TintColor", new Color(1f, 0.7f, 0.4f, 1f)));
+            Saved("flame_mat", ("_Mode", 4f), ("_TintColor", new Color(1f, 0.7f, 0.4f, 1f)));
         }
 
         private static GameObject PlayerPrefab()
