@@ -22,19 +22,16 @@ public class VisEquipment : MonoBehaviour
 
     private enum Slot { Hair, Beard, Helmet, Chest, Legs, Shoulder, Utility, Trinket, Right, Left, RightBack, LeftBack }
     private const int Slots = 12;
+    private int[] hash = new int[Slots], variant = new int[Slots];
+    private List<GameObject>[] copies = new List<GameObject>[Slots];
 
-    // What is set, what is shown and the copies made. A copy of this component made by Instantiate
-    // shares the object, so it is owned and renewed when another component meets it.
-    private sealed class State
+    // A copy made by Instantiate starts bare, with nothing set or hung.
+    protected override void OnCopied()
     {
-        public VisEquipment owner;
-        public readonly int[] hash = new int[Slots], variant = new int[Slots], shownHash = new int[Slots], shownVariant = new int[Slots];
-        public readonly List<GameObject>[] copies = new List<GameObject>[Slots];
-        public int bodyModel = -1, bodyChest, bodyLegs;
-        public Vector3 bodySkin, hair;
+        hash = new int[Slots];
+        variant = new int[Slots];
+        copies = new List<GameObject>[Slots];
     }
-    private State state;
-    private State S => state != null && state.owner == this ? state : (state = new State { owner = this });
 
     // The last int of the setters is accepted and not used.
     public void SetHairItem(int hash) { Set(Slot.Hair, hash, 0); }
@@ -50,26 +47,20 @@ public class VisEquipment : MonoBehaviour
     public void SetLeftBackItem(int hash, int variant, int unused) { Set(Slot.LeftBack, hash, variant); }
     public void SetTrinketItem(string name) { Set(Slot.Trinket, string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode(), 0); }
 
-    private void Set(Slot slot, int hash, int variant) { S.hash[(int)slot] = hash; S.variant[(int)slot] = variant; }
+    private void Set(Slot slot, int hash, int variant) { this.hash[(int)slot] = hash; this.variant[(int)slot] = variant; }
 
-    // Applies what the setters changed since the last call; unchanged slots keep their copies.
+    // Dresses the body and hangs fresh copies of every set item, removing the ones hung before.
     public void UpdateVisuals()
     {
-        var s = S;
-        UpdateBody(s);
-        var hairChanged = s.hair != m_hairColor;
-        s.hair = m_hairColor;
+        UpdateBody();
         for (var i = 0; i < Slots; i++)
         {
-            if (s.hash[i] == s.shownHash[i] && s.variant[i] == s.shownVariant[i] && !(hairChanged && i <= (int)Slot.Beard)) continue;
-            if (s.copies[i] != null) foreach (var c in s.copies[i]) if (c != null) DestroyImmediate(c);
-            s.shownHash[i] = s.hash[i];
-            s.shownVariant[i] = s.variant[i];
-            s.copies[i] = Hang((Slot)i, s.hash[i]);
+            if (copies[i] != null) foreach (var c in copies[i]) DestroyImmediate(c);
+            copies[i] = Hang((Slot)i, hash[i]);
         }
-        m_shoulderItemInstances = s.copies[(int)Slot.Shoulder];
-        m_leftItemInstance = First(s.copies[(int)Slot.Left]);
-        m_leftBackItemInstance = First(s.copies[(int)Slot.LeftBack]);
+        m_shoulderItemInstances = copies[(int)Slot.Shoulder];
+        m_leftItemInstance = First(copies[(int)Slot.Left]);
+        m_leftBackItemInstance = First(copies[(int)Slot.LeftBack]);
     }
 
     private static GameObject First(List<GameObject> l) => l != null && l.Count > 0 ? l[0] : null;
@@ -81,20 +72,16 @@ public class VisEquipment : MonoBehaviour
     }
 
     // The chosen model's mesh, and a copy of its material with the skin colour and the worn chest and leg sheets.
-    private void UpdateBody(State s)
+    private void UpdateBody()
     {
         if (m_bodyModel == null || m_models == null || m_models.Length == 0) return;
-        var idx = Mathf.Clamp(m_modelIndex, 0, m_models.Length - 1);
-        int chest = s.hash[(int)Slot.Chest], legs = s.hash[(int)Slot.Legs];
-        if (idx == s.bodyModel && chest == s.bodyChest && legs == s.bodyLegs && m_skinColor == s.bodySkin) return;
-        s.bodyModel = idx; s.bodyChest = chest; s.bodyLegs = legs; s.bodySkin = m_skinColor;
-        var model = m_models[idx];
+        var model = m_models[Mathf.Clamp(m_modelIndex, 0, m_models.Length - 1)];
         m_bodyModel.sharedMesh = model.m_mesh;
         if (model.m_baseMaterial == null) return;
         var mat = new Material(model.m_baseMaterial);
         mat.SetColor("_SkinColor", new Color(m_skinColor.x, m_skinColor.y, m_skinColor.z));
-        Sheet(mat, chest, "_ChestTex");
-        Sheet(mat, legs, "_LegsTex");
+        Sheet(mat, hash[(int)Slot.Chest], "_ChestTex");
+        Sheet(mat, hash[(int)Slot.Legs], "_LegsTex");
         m_bodyModel.sharedMaterial = mat;
     }
 
