@@ -65,11 +65,7 @@ public class VisEquipment : MonoBehaviour
 
     private static GameObject First(List<GameObject> l) => l != null && l.Count > 0 ? l[0] : null;
 
-    private static ItemDrop.ItemData.SharedData Item(int hash)
-    {
-        var prefab = hash == 0 || ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(hash);
-        return prefab != null ? prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
-    }
+    private static GameObject Prefab(int hash) => hash == 0 || ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(hash);
 
     // The chosen model's mesh, and a copy of its material with the skin colour and the worn chest and leg sheets.
     private void UpdateBody()
@@ -87,7 +83,7 @@ public class VisEquipment : MonoBehaviour
 
     private static void Sheet(Material mat, int hash, string prop)
     {
-        var armour = Item(hash)?.m_armorMaterial;
+        var armour = Prefab(hash)?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_armorMaterial;
         var tex = armour != null && armour.HasProperty(prop) ? armour.GetTexture(prop) : null;
         if (tex != null) mat.SetTexture(prop, tex);
     }
@@ -110,7 +106,7 @@ public class VisEquipment : MonoBehaviour
     private List<GameObject> Hang(Slot slot, int hash)
     {
         var list = new List<GameObject>();
-        var prefab = hash == 0 || ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(hash);
+        var prefab = Prefab(hash);
         if (prefab == null) return list;
         var joint = Joint(slot);
         if (joint == null) joint = transform;
