@@ -19,7 +19,7 @@ namespace MuninMap.Models
 
         private static string PathOf(string dir, string name)
         {
-            return Path.Combine(dir, "materials", MeshCache.Safe(name) + ".txt");
+            return Path.Combine(dir, "materials", PrefabExporter.FileSafe(name) + ".txt");
         }
 
         public static bool Known(string dir, string name) { return File.Exists(PathOf(dir, name)); }

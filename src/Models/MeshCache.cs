@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 
 namespace MuninMap.Models
 {
@@ -15,16 +14,7 @@ namespace MuninMap.Models
 
         public static string Key(string name, int vertexCount, int subMeshCount, int indexCount)
         {
-            return Safe(name) + "_" + vertexCount + "_" + subMeshCount + "_" + indexCount;
-        }
-
-        // ASCII letters, digits, '-' and '_' are kept; anything else becomes '_'.
-        internal static string Safe(string name)
-        {
-            var sb = new StringBuilder(name ?? "");
-            for (var i = 0; i < sb.Length; i++)
-                if (sb[i] > 127 || !char.IsLetterOrDigit(sb[i]) && sb[i] != '-' && sb[i] != '_') sb[i] = '_';
-            return sb.ToString();
+            return PrefabExporter.FileSafe(name) + "_" + vertexCount + "_" + subMeshCount + "_" + indexCount;
         }
 
         private static string PathOf(string dir, string key) { return Path.Combine(dir, "meshes", key + ".mesh"); }

@@ -16,14 +16,19 @@ namespace MuninMap.Models
             public readonly List<string> wants = new List<string>();
         }
 
-        // The file a sheet is stored under: characters outside [A-Za-z0-9_.-] become '_'.
-        public static string TextureFileName(string name)
+        // The file a sheet is stored under.
+        public static string TextureFileName(string name) { return FileSafe(name) + ".png"; }
+
+        // A name fit for a file of the store: characters outside [A-Za-z0-9_.-] become '_'.
+        internal static string FileSafe(string name)
         {
-            var sb = new StringBuilder(name.Length + 4);
-            foreach (var c in name)
-                sb.Append((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9')
-                    || c == '_' || c == '.' || c == '-' ? c : '_');
-            return sb.Append(".png").ToString();
+            var sb = new StringBuilder(name ?? "");
+            for (var i = 0; i < sb.Length; i++)
+            {
+                var c = sb[i];
+                if (!((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '_' || c == '.' || c == '-')) sb[i] = '_';
+            }
+            return sb.ToString();
         }
 
         // The name of the material's _MainTex, or null when there is no named one.
