@@ -32,11 +32,11 @@ namespace MuninMap.Models
                 foreach (var n in names)
                     if (!Known(dir, n) && asked.Add(dir + "\n" + n)) want.Add(n);
             if (want.Count == 0) return false;
-            var data = TextureExtractor.Open();
+            var dataPath = Application.dataPath;
             Running = true;
             TextureExtractor.InBackground("materials", () =>
             {
-                foreach (var m in data.materials)
+                foreach (var m in TextureExtractor.Open(dataPath).materials)
                 {
                     if (!want.Remove(m.name)) continue;
                     var lines = new List<string>();

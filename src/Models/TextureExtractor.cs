@@ -21,20 +21,20 @@ namespace MuninMap.Models
             foreach (var n in names)
                 if (!File.Exists(Path.Combine(dir, PrefabExporter.TextureFileName(n))) && asked.Add(dir + "\n" + n)) want.Add(n);
             if (want.Count == 0) return false;
-            var data = Open();
+            var dataPath = Application.dataPath;
             Running = true;
             InBackground("textures", () =>
             {
-                foreach (var t in data.textures)
+                foreach (var t in Open(dataPath).textures)
                     if (want.Remove(t.name)) Write(t, Path.Combine(dir, PrefabExporter.TextureFileName(t.name)), size);
             }, () => Running = false, done);
             return true;
         }
 
-        // The game's data at Application.dataPath; empty when it cannot be read.
-        internal static GameData Open(string dataPath = null)
+        // The game's data at dataPath; empty when it cannot be read.
+        internal static GameData Open(string dataPath)
         {
-            try { return GameData.Open(dataPath ?? Application.dataPath); }
+            try { return GameData.Open(dataPath); }
             catch (Exception e) { ZLog.LogWarning("MuninMap: reading the game's data failed: " + e.Message); return new GameData(); }
         }
 
