@@ -35,13 +35,20 @@ namespace Program.Tests
         public void PortraitIsMadeAgainWithTheFetchedHelmetAndTextures()
         {
             var id = PortraitTests.KeyOf(world, "Ragnhild");
-            var first = PortraitTests.Manifest(world, id);
-            if (!PortraitTests.Strings(first, "partList").Any(p => p.StartsWith("helmet (from files")))
+            Fresh();
+            var root = ModelStore.Root;
+            // A store of its own, so the first portrait is made before anything is fetched.
+            ModelStore.Root = dir;
+            try
+            {
+                var first = PortraitTests.Manifest(world, id);
                 Assert.Contains("helmet: locked mesh (fetching)", PortraitTests.Strings(first, "skipped"));
-            var last = PortraitTests.Manifest(world, id, m => m.GetProperty("textures").GetBoolean());
-            Assert.Contains(PortraitTests.Strings(last, "partList"), p => p.StartsWith("helmet (from files"));
-            Assert.Equal(0.4f, last.GetProperty("weaponGlow")[0].GetProperty("scroll").GetSingle());
-            Assert.Equal(HttpStatusCode.OK, world.Get("/models/" + last.GetProperty("body").GetProperty("skin").GetString()).status);
+                var last = PortraitTests.Manifest(world, id, m => m.GetProperty("textures").GetBoolean());
+                Assert.Contains(PortraitTests.Strings(last, "partList"), p => p.StartsWith("helmet (from files"));
+                Assert.Equal(0.4f, last.GetProperty("weaponGlow")[0].GetProperty("scroll").GetSingle());
+                Assert.Equal(HttpStatusCode.OK, world.Get("/models/" + last.GetProperty("body").GetProperty("skin").GetString()).status);
+            }
+            finally { ModelStore.Root = root; }
         }
 
         [Fact]
@@ -93,9 +100,10 @@ namespace Program.Tests
             }
         }
 
+        // Without its glb the manifest is not served: the portrait is pending and made again.
         private System.Text.Json.JsonElement Remake(string id)
         {
-            File.Delete(Path.Combine(ModelStore.Root, "portrait_" + id + ".json"));
+            File.Delete(Path.Combine(ModelStore.Root, "portrait_" + id + ".glb"));
             Assert.Equal("{\"pending\":true}", Portraits.Json(id));
             return PortraitTests.Manifest(world, id);
         }

@@ -68,19 +68,31 @@ namespace Program.Tests
             var g = Glb(m);
             Assert.Equal(m.GetProperty("parts").GetInt32(), g.json.GetProperty("nodes").GetArrayLength());
             Assert.Contains(g.json.GetProperty("nodes").EnumerateArray(), n => n.GetProperty("name").GetString() == "munin_body");
+            int Count(JsonElement a) => g.json.GetProperty("accessors")[a.GetInt32()].GetProperty("count").GetInt32();
             foreach (var p in Prims(g))
             {
                 var pos = p.GetProperty("attributes").GetProperty("POSITION");
-                var count = g.json.GetProperty("accessors")[pos.GetInt32()].GetProperty("count").GetInt32();
+                var count = Count(pos);
                 Assert.Equal(count * 3, Read<float>(g, pos).Length);
-                Assert.Equal(count, (int)Read<uint>(g, p.GetProperty("indices")).Max() + 1);
+                var indices = Read<uint>(g, p.GetProperty("indices"));
+                Assert.Equal(Count(p.GetProperty("indices")), indices.Length);
+                Assert.Equal(count, (int)indices.Max() + 1);
+                if (p.GetProperty("attributes").TryGetProperty("TEXCOORD_0", out var uv))
+                    Assert.Equal((count, count * 2), (Count(uv), Read<float>(g, uv).Length));
             }
+            Assert.Contains(Prims(g), p => p.GetProperty("attributes").TryGetProperty("TEXCOORD_0", out _));
             var parts = Strings(m, "partList");
             foreach (var part in new[] { "body (", "hair (", "beard (", "blade (", "glow (", "torch (", "chest_leather (" })
                 Assert.Contains(parts, p => p.StartsWith(part));
             Assert.Equal(Players.Hex(new Vector3(0.9f, 0.7f, 0.6f)), m.GetProperty("skinColor").GetString());
             Assert.Equal(Players.Hex(new Vector3(0.8f, 0.6f, 0.2f)), m.GetProperty("hairColor").GetString());
             Assert.Contains(m.GetProperty("effects").EnumerateArray(), e => e.GetProperty("kind").GetString() == "light" && e.TryGetProperty("flicker", out _));
+            var fire = Assert.Single(m.GetProperty("effects").EnumerateArray(), e => e.GetProperty("kind").GetString() == "ps");
+            Assert.Equal("fire", fire.GetProperty("name").GetString());
+            Assert.Contains(fire.GetProperty("bake").GetProperty("counts").EnumerateArray(), c => c.GetInt32() > 0);
+            Assert.StartsWith("torch_mat [Standard] colour 1,", Assert.Single(Strings(m, "glow")));
+            Assert.Contains(g.json.GetProperty("materials").EnumerateArray(), x => x.TryGetProperty("emissiveFactor", out var e)
+                && (e[0].GetSingle(), e[2].GetSingle()) == (1f, 0.1f));
             var glow = Assert.Single(m.GetProperty("weaponGlow").EnumerateArray());
             Assert.Equal(("SwordIron_glow", "hd/curlnoise.png"), (glow.GetProperty("mat").GetString(), glow.GetProperty("noise").GetString()));
             Assert.Equal(HttpStatusCode.OK, world.Get("/models/hd/curlnoise.png").status);

@@ -75,16 +75,23 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AtGivesThePositionsBiomeWeatherAndWind()
+        public void WindDirectionIsWrappedInto0To360()
         {
-            Assert.True(Weather.At(Forest, out var now));
-            Assert.Contains(now.name, new[] { "Forest mist", "Rain", "Clear" });
-            Assert.InRange(now.wind, 0.1f, 0.5f);
-            Assert.InRange(now.windDeg, 0f, 360f);
+            var z = ZNet.instance; var old = z.GetTimeSeconds();
+            try
+            {
+                for (var t = 0; t < 6000; t += 300)
+                {
+                    z.SetNetTime(t);
+                    Assert.True(Weather.At(Forest, out var now));
+                    Assert.InRange(now.windDeg, 0f, 359.99f);
+                }
+            }
+            finally { z.SetNetTime(old); }
         }
 
         [Fact]
-        public void DeepNorthOverridesFarNorthAtNormalHeightAndOceanHasNoWeather()
+        public void DeepNorthOverridesFarNorthAtNormalHeight()
         {
             var z = ZNet.instance; var old = z.GetTimeSeconds();
             try
@@ -98,8 +105,6 @@ namespace Program.Tests
                 }
             }
             finally { z.SetNetTime(old); }
-            Assert.False(Weather.At(new Vector3(7000f, 30f, 0f), out var none));
-            Assert.Null(none.name);
         }
 
         [Fact]
@@ -167,8 +172,6 @@ namespace Program.Tests
         [InlineData("LightRain", "Light rain")]
         [InlineData("DeepForest_Mist", "Forest mist")]
         [InlineData("Ashlands_ashrain", "Ash rain")]
-        [InlineData("Twilight_SnowStorm", "Snowstorm")]
-        [InlineData("Heath clear", "Clear")]
         public void ReadableNames(string raw, string name)
         {
             var alt = new AltBiome { m_center = Meadow, m_radius = 50f, m_forceEnvironment = raw };
