@@ -5,7 +5,6 @@ using UnityEngine;
 public class EnvSetup
 {
     public string m_name = "";
-    public bool m_default;
     public bool m_alwaysDark;
     public float m_lightIntensityDay = 1f, m_lightIntensityNight;
     public float m_sunAngle = 60f;

@@ -117,25 +117,6 @@ public class VisEquipment : MonoBehaviour
             var c = prefab.transform.GetChild(i);
             if (c.name.StartsWith("attach_skin", StringComparison.Ordinal)) list.Add(Instantiate(c.gameObject, transform));
         }
-        if (slot == Slot.Hair || slot == Slot.Beard) foreach (var g in list) Tint(g);
         return list;
-    }
-
-    // Hair and beard materials that take a skin colour get copies coloured by the hair colour.
-    private void Tint(GameObject go)
-    {
-        var col = new Color(m_hairColor.x, m_hairColor.y, m_hairColor.z);
-        foreach (var r in go.GetComponentsInChildren<Renderer>(true))
-        {
-            var mats = r.sharedMaterials;
-            if (mats == null) continue;
-            for (var i = 0; i < mats.Length; i++)
-                if (mats[i] != null && mats[i].HasProperty("_SkinColor"))
-                {
-                    mats[i] = new Material(mats[i]);
-                    mats[i].SetColor("_SkinColor", col);
-                }
-            r.sharedMaterials = mats;
-        }
     }
 }

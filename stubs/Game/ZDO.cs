@@ -10,12 +10,9 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
 
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() * 31 + (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
 }
 
 public class ZDOMan
@@ -29,7 +26,7 @@ public class ZDOMan
 
     public ZDO CreateNewZDO(Vector3 position)
     {
-        var z = new ZDO { m_uid = new ZDOID(sessionID, ++next), m_position = position };
+        var z = new ZDO { m_uid = new ZDOID(sessionID, ++next) };
         objects[z.m_uid] = z;
         return z;
     }
@@ -40,13 +37,10 @@ public class ZDOMan
 public class ZDO
 {
     public ZDOID m_uid;
-    public Vector3 m_position;
     private readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
     public void Set(string name, int value) { values[name] = value; }
     public void Set(string name, Vector3 value) { values[name] = value; }
-    public void Set(string name, string value) { values[name] = value; }
     public int GetInt(string name, int defaultValue = 0) => values.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
     public Vector3 GetVec3(string name, Vector3 defaultValue) => values.TryGetValue(name, out var v) && v is Vector3 p ? p : defaultValue;
-    public string GetString(string name, string defaultValue = "") => values.TryGetValue(name, out var v) && v is string s ? s : defaultValue;
 }

@@ -5,7 +5,6 @@ public static class ZLog
 {
     public static void Log(object o) { Console.WriteLine(o); }
     public static void LogWarning(object o) { Console.WriteLine("Warning: " + o); }
-    public static void LogError(object o) { Console.Error.WriteLine("Error: " + o); }
 }
 
 public static class StringExtensionMethods

@@ -11,13 +11,12 @@ namespace UnityEngine
         private Dictionary<string, int> ints = new Dictionary<string, int>();
 
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.CullUpdateTransforms;
-        public float updatedSeconds { get; private set; }
 
         public void SetFloat(string name, float value) { floats[name] = value; }
         public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
         public void SetInteger(string name, int value) { ints[name] = value; }
         public int GetInteger(string name) => ints.TryGetValue(name, out var v) ? v : 0;
-        public void Update(float deltaTime) { updatedSeconds += deltaTime; }
+        public void Update(float deltaTime) { }
 
         protected override void OnCopied()
         {

@@ -19,33 +19,11 @@ namespace UnityEngine
     {
         private Keyframe[] k = new Keyframe[0];
 
+        // Kept sorted by time.
         public AnimationCurve(params Keyframe[] keys)
         {
-            this.keys = keys;
+            k = (keys ?? new Keyframe[0]).OrderBy(x => x.time).ToArray();
         }
-
-        // Kept sorted by time; reads hand out a copy, as the engine does.
-        public Keyframe[] keys
-        {
-            get => (Keyframe[])k.Clone();
-            set => k = (value ?? new Keyframe[0]).OrderBy(x => x.time).ToArray();
-        }
-
-        public int length => k.Length;
-
-        // The index of the new key, or -1 when a key already sits at that time.
-        public int AddKey(Keyframe key)
-        {
-            if (k.Any(x => x.time == key.time)) return -1;
-            int i = 0;
-            while (i < k.Length && k[i].time < key.time) i++;
-            var l = k.ToList();
-            l.Insert(i, key);
-            k = l.ToArray();
-            return i;
-        }
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
 
         // Straight lines between keys, held flat before the first and after the last; 0 with no keys.
         public float Evaluate(float time)
@@ -66,11 +44,6 @@ namespace UnityEngine
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-        {
-            return Linear(timeStart, value, timeEnd, value);
         }
     }
 
@@ -106,13 +79,11 @@ namespace UnityEngine
 
         public GradientColorKey[] colorKeys
         {
-            get => (GradientColorKey[])ck.Clone();
             set => ck = (value ?? new GradientColorKey[0]).OrderBy(x => x.time).ToArray();
         }
 
         public GradientAlphaKey[] alphaKeys
         {
-            get => (GradientAlphaKey[])ak.Clone();
             set => ak = (value ?? new GradientAlphaKey[0]).OrderBy(x => x.time).ToArray();
         }
 

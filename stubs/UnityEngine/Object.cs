@@ -17,7 +17,6 @@ namespace UnityEngine
         private static bool Gone(Object o) => ReferenceEquals(o, null) || o.destroyed;
         public static bool operator ==(Object a, Object b) => Gone(a) || Gone(b) ? Gone(a) && Gone(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Gone(o);
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name;
@@ -136,8 +135,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)comps[0];
-        public GameObject gameObject => this;
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { active = value; }
 
@@ -153,7 +150,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component GetComponent(Type type) => comps.Find(type.IsInstanceOfType);
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public T[] GetComponents<T>() => comps.FindAll(c => c is T).ConvertAll(c => (T)(object)c).ToArray();
 
         public Component GetComponentInChildren(Type type, bool includeInactive = false)
         {
@@ -186,10 +182,7 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponentInChildren(Type type) => go.GetComponentInChildren(type);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
 
         // Called on a copy made by Instantiate once its references point into the copied hierarchy.
@@ -220,19 +213,16 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public class MonoBehaviour : Behaviour
     {
         private static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
         private List<Coroutine> routines = new List<Coroutine>();
-        private bool started;
 
         internal void Register()
         {
             routines = new List<Coroutine>();
-            started = false;
             lock (live) live.Add(this);
             if (gameObject.activeInHierarchy) Call("Awake");
         }
@@ -253,8 +243,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopAllCoroutines() { routines.Clear(); }
-
         // Runs a coroutine to its next yield; false once it has ended.
         private static bool Step(Coroutine c)
         {
@@ -268,13 +256,11 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
             MonoBehaviour[] now;
             lock (live) { live.RemoveAll(b => b.destroyed); now = live.ToArray(); }
             foreach (var b in now)
             {
                 if (b.destroyed || !b.isActiveAndEnabled) continue;
-                if (!b.started) { b.started = true; b.Call("Start"); }
                 b.Call("Update");
             }
             foreach (var b in now)

@@ -1,6 +1,5 @@
-// Stand-in for Unity's rendering side: meshes, materials, shaders, textures, renderers, lights, Application, Debug and
+// Stand-in for Unity's rendering side: meshes, materials, shaders, textures, renderers, lights, Application and
 // ImageConversion (its PNG writing handed on to StbImageWriteSharp). Nothing is drawn; the data is kept as given.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -23,7 +22,7 @@ namespace UnityEngine
         public Vector3[] vertices { get => Read(verts); set { verts = value ?? new Vector3[0]; RecalculateBounds(); } }
         public Vector3[] normals { get => Read(norms); set => norms = value ?? new Vector3[0]; }
         public Vector2[] uv { get => Read(uvs); set => uvs = value ?? new Vector2[0]; }
-        public int[] triangles { get => readable ? subs.SelectMany(s => s).ToArray() : new int[0]; set => subs = new List<int[]> { value }; }
+        public int[] triangles => readable ? subs.SelectMany(s => s).ToArray() : new int[0];
         public int vertexCount => verts.Length;
         public int subMeshCount
         {
@@ -51,19 +50,6 @@ namespace UnityEngine
             Vector3 lo = verts[0], hi = verts[0];
             foreach (var v in verts) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
             bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
-        }
-
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Length];
-            foreach (var s in subs)
-                for (var i = 0; i + 2 < s.Length; i += 3)
-                {
-                    var f = Vector3.Cross(verts[s[i + 1]] - verts[s[i]], verts[s[i + 2]] - verts[s[i]]);
-                    n[s[i]] += f; n[s[i + 1]] += f; n[s[i + 2]] += f;
-                }
-            for (var i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            norms = n;
         }
 
         internal Mesh CopyInto(Mesh m)
@@ -114,22 +100,15 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public Vector2 mainTextureOffset { get; set; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>(value ?? new string[0]); }
+        public string[] shaderKeywords => keywords.ToArray();
         public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
-        public void DisableKeyword(string k) { keywords.Remove(k); }
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public bool HasProperty(string p) => values.ContainsKey(p) || textures.ContainsKey(p);
 
         public Vector4 GetVector(string p) => values.TryGetValue(p, out var v) ? v : default(Vector4);
-        public void SetVector(string p, Vector4 v) { values[p] = v; }
         public Color GetColor(string p) { var v = GetVector(p); return new Color(v.x, v.y, v.z, v.w); }
         public void SetColor(string p, Color c) { values[p] = new Vector4(c.r, c.g, c.b, c.a); }
         public float GetFloat(string p) => GetVector(p).x;
         public void SetFloat(string p, float f) { values[p] = new Vector4(f, 0f, 0f, 0f); }
-        public int GetInt(string p) => (int)GetFloat(p);
-        public void SetInt(string p, int i) { SetFloat(p, i); }
         public Texture GetTexture(string p) => textures.TryGetValue(p, out var t) ? t : null;
         public void SetTexture(string p, Texture t) { textures[p] = t; }
         public string[] GetTexturePropertyNames() => textures.Keys.ToArray();
@@ -138,23 +117,10 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] mats = new Material[0];
-        private bool instanced;
 
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
-
-        // The first read gives the renderer copies of its materials, named as the engine names them.
-        public Material[] materials
-        {
-            get
-            {
-                if (!instanced) { mats = mats.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); instanced = true; }
-                return (Material[])mats.Clone();
-            }
-            set { mats = (Material[])value.Clone(); instanced = true; }
-        }
-        public Material material { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
 
         protected virtual Mesh BoundsMesh => null;
 
@@ -173,14 +139,11 @@ namespace UnityEngine
                 return box;
             }
         }
-
-        protected internal override void OnCopied() { instanced = false; }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class MeshRenderer : Renderer
@@ -192,18 +155,14 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
         protected override Mesh BoundsMesh => sharedMesh;
 
         // Without a skinning pass the bind pose is the pose: the baked mesh is the shared mesh, readable.
         public void BakeMesh(Mesh mesh) { sharedMesh.CopyInto(mesh); }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
@@ -212,13 +171,6 @@ namespace UnityEngine
     public static class Application
     {
         public static string dataPath { get; set; } = "";
-    }
-
-    public static class Debug
-    {
-        public static void Log(object m) { Console.WriteLine(m); }
-        public static void LogWarning(object m) { Console.WriteLine("Warning: " + m); }
-        public static void LogError(object m) { Console.Error.WriteLine("Error: " + m); }
     }
 
     public static class ImageConversion
