@@ -9,7 +9,6 @@ public class ZNet : MonoBehaviour
         public string m_name;
         public ZDOID m_characterID;
         public Vector3 m_position;
-        public bool m_publicPosition;
     }
 
     public static ZNet instance;

@@ -55,7 +55,7 @@ namespace Host
             zdo.Set("HairColor", hair);
             foreach (var (key, value) in gear)
                 zdo.Set(key, value is int i ? i : ((string)value).GetStableHashCode());
-            ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = name, m_characterID = zdo.m_uid, m_position = pos, m_publicPosition = true });
+            ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = name, m_characterID = zdo.m_uid, m_position = pos });
         }
 
         private static void Environments(EnvMan m)
