@@ -32,11 +32,10 @@ namespace MuninMap.Models
                 foreach (var n in names)
                     if (!Known(dir, n) && asked.Add(dir + "\n" + n)) want.Add(n);
             if (want.Count == 0) return false;
-            var dataPath = Application.dataPath;
             Running = true;
-            TextureExtractor.InBackground("materials", () =>
+            TextureExtractor.InBackground("materials", data =>
             {
-                foreach (var m in TextureExtractor.Open(dataPath).materials)
+                foreach (var m in data.materials)
                 {
                     if (!want.Remove(m.name)) continue;
                     var lines = new List<string>();

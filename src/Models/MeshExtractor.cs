@@ -16,11 +16,10 @@ namespace MuninMap.Models
             foreach (var k in keys)
                 if (!MeshCache.Exists(dir, k) && asked.Add(dir + "\n" + k)) want.Add(k);
             if (want.Count == 0) return false;
-            var dataPath = UnityEngine.Application.dataPath;
             Running = true;
-            TextureExtractor.InBackground("meshes", () =>
+            TextureExtractor.InBackground("meshes", data =>
             {
-                foreach (var m in TextureExtractor.Open(dataPath).meshes)
+                foreach (var m in data.meshes)
                 {
                     if (m.positions == null) continue;
                     var key = MeshCache.Key(m.name, m.positions.Length / 3, m.subMeshes.Count,

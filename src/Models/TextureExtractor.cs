@@ -21,11 +21,10 @@ namespace MuninMap.Models
             foreach (var n in names)
                 if (!File.Exists(Path.Combine(dir, PrefabExporter.TextureFileName(n))) && asked.Add(dir + "\n" + n)) want.Add(n);
             if (want.Count == 0) return false;
-            var dataPath = Application.dataPath;
             Running = true;
-            InBackground("textures", () =>
+            InBackground("textures", data =>
             {
-                foreach (var t in Open(dataPath).textures)
+                foreach (var t in data.textures)
                     if (want.Remove(t.name)) Write(t, Path.Combine(dir, PrefabExporter.TextureFileName(t.name)), size);
             }, () => Running = false, done);
             return true;
@@ -38,12 +37,14 @@ namespace MuninMap.Models
             catch (Exception e) { ZLog.LogWarning("MuninMap: reading the game's data failed: " + e.Message); return new GameData(); }
         }
 
-        // Runs work on a background thread, then finish and done there; errors are logged.
-        internal static void InBackground(string what, Action work, Action finish, Action done)
+        // Runs work on the game's data on a background thread, then finish and done there; errors are
+        // logged. Application.dataPath is taken here, on the calling thread; the data is read in the background.
+        internal static void InBackground(string what, Action<GameData> work, Action finish, Action done)
         {
+            var dataPath = Application.dataPath;
             new Thread(() =>
             {
-                try { work(); }
+                try { work(Open(dataPath)); }
                 catch (Exception e) { ZLog.LogWarning("MuninMap: fetching " + what + " failed: " + e.Message); }
                 finish();
                 try { done?.Invoke(); }
