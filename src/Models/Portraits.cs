@@ -484,6 +484,8 @@ namespace MuninMap.Models
 
             var sw = Stopwatch.StartNew();
             GameObject go = null;
+            // The meshes baked from skinned renderers, destroyed with the copy.
+            var baked = new List<Mesh>();
             try
             {
                 var e = new GlbWriter();
@@ -589,6 +591,7 @@ namespace MuninMap.Models
                     {
                         if (skinned.sharedMesh == null) { skipped.Add(name + ": no mesh"); continue; }
                         mesh = new Mesh();
+                        baked.Add(mesh);
                         try { skinned.BakeMesh(mesh); }
                         catch (Exception ex) { skipped.Add(name + ": " + ex.Message); continue; }
                         var hasBind = false;
@@ -936,7 +939,7 @@ namespace MuninMap.Models
                 if (MuninConfig.DEBUG) ZLog.Log("MuninMap: portrait " + id + ": " + parts + " parts in " + sw.ElapsedMilliseconds + " ms, " +
                     downloads.Count + " textures and " + want.Count + " meshes to fetch, " + skipped.Count + " left out, " + untextured.Count + " untextured");
             }
-            finally { if (go != null) UnityEngine.Object.DestroyImmediate(go); }
+            finally { if (go != null) UnityEngine.Object.DestroyImmediate(go); foreach (var m in baked) UnityEngine.Object.DestroyImmediate(m); }
         }
 
         // A weapon-glow material, described for the page to draw: colour, scrolling, curl
