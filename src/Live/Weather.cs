@@ -72,7 +72,7 @@ namespace MuninMap.Live
                 m.AddWindOctave(t, 8, ref noise, ref weight);
                 // The noise is in radians. Converting it and wrapping it keeps the result in
                 // 0..360, so a noise of -1 gives about 302.7 degrees.
-                now.windDeg = Mathf.Repeat(noise * 57.29578f, 360f);
+                now.windDeg = Mathf.Repeat(noise * Mathf.Rad2Deg, 360f);
                 // The clamp keeps reported wind from reaching zero, even for setups whose minimum
                 // is 0.
                 now.wind = Mathf.Clamp(Mathf.Lerp(env.m_windMin, env.m_windMax, weight), 0.05f, 1f);
