@@ -171,12 +171,12 @@ namespace MuninMap.Models
             // "add" already matches "additive".
             if (shader.Contains("additive") || shader.Contains("add")) return "add";
             // fall back to names: smoke, dust and liquids blend normally, the rest glows
-            string cg = (shader + " " + names).ToLowerInvariant();
+            string words = (shader + " " + names).ToLowerInvariant();
             // Lux shaders end up here as alpha, because the factor check above skips them.
-            return cg.Contains("smoke") || cg.Contains("dust") || cg.Contains("cloud") ||
-                   cg.Contains("blood") || cg.Contains("poison") || cg.Contains("ooz") ||
-                   cg.Contains("drip") || cg.Contains("splat") || cg.Contains("steam") ||
-                   cg.Contains("lux") ? "alpha" : "add";
+            return words.Contains("smoke") || words.Contains("dust") || words.Contains("cloud") ||
+                   words.Contains("blood") || words.Contains("poison") || words.Contains("ooz") ||
+                   words.Contains("drip") || words.Contains("splat") || words.Contains("steam") ||
+                   words.Contains("lux") ? "alpha" : "add";
         }
 
         /// <summary>One particle system as a JSON object, or null if it has no visible
@@ -428,20 +428,20 @@ namespace MuninMap.Models
             }
 
             // flipbook animation over each particle's life
-            ParticleSystem.TextureSheetAnimationModule tex2 = ps.textureSheetAnimation;
+            ParticleSystem.TextureSheetAnimationModule sheet = ps.textureSheetAnimation;
             try
             {
-                if (tex2.enabled && tex2.mode == ParticleSystemAnimationMode.Grid)
+                if (sheet.enabled && sheet.mode == ParticleSystemAnimationMode.Grid)
                 {
                     // Row: -1 means a random row, a value of 0 or more is a fixed row, and -2
                     // means the whole sheet animates.
-                    j.Key("sheet").BeginObject().Prop("x", tex2.numTilesX).Prop("y", tex2.numTilesY)
-                        .Prop("cycles", tex2.cycleCount)
-                        .Prop("row", tex2.animation == ParticleSystemAnimationType.SingleRow
-                            ? (tex2.rowMode == ParticleSystemAnimationRowMode.Random ? -1 : tex2.rowIndex)
+                    j.Key("sheet").BeginObject().Prop("x", sheet.numTilesX).Prop("y", sheet.numTilesY)
+                        .Prop("cycles", sheet.cycleCount)
+                        .Prop("row", sheet.animation == ParticleSystemAnimationType.SingleRow
+                            ? (sheet.rowMode == ParticleSystemAnimationRowMode.Random ? -1 : sheet.rowIndex)
                             : -2);
-                    Curve(j, "frame", tex2.frameOverTime);
-                    Curve(j, "start", tex2.startFrame);
+                    Curve(j, "frame", sheet.frameOverTime);
+                    Curve(j, "start", sheet.startFrame);
                     j.End();
                 }
             }
@@ -575,17 +575,17 @@ namespace MuninMap.Models
 
             try
             {
-                UnityEngine.ParticleSystem.MainModule main = ps.main;
+                ParticleSystem.MainModule main = ps.main;
                 int maxP = Math.Min(main.maxParticles, 400);
-                var particles = new UnityEngine.ParticleSystem.Particle[maxP];
+                var particles = new ParticleSystem.Particle[maxP];
                 float lt = 1f;
                 try
                 {
-                    UnityEngine.ParticleSystem.MinMaxCurve c = main.startLifetime;
+                    ParticleSystem.MinMaxCurve c = main.startLifetime;
                     // Lifetime bound: the constant, the larger of two constants, or the curve
                     // multiplier for curve modes.
-                    lt = c.mode == UnityEngine.ParticleSystemCurveMode.Constant ? c.constant :
-                        c.mode == UnityEngine.ParticleSystemCurveMode.TwoConstants ? c.constantMax :
+                    lt = c.mode == ParticleSystemCurveMode.Constant ? c.constant :
+                        c.mode == ParticleSystemCurveMode.TwoConstants ? c.constantMax :
                         main.startLifetimeMultiplier;
                 }
                 catch { }
@@ -606,7 +606,7 @@ namespace MuninMap.Models
                 // clamped to 1..12 s. The restart argument resets the system before simulating.
                 float warm = Mathf.Clamp(Mathf.Max(baseDur, lt) + 1f, 1f, 12f);
                 ps.Simulate(warm, false, true, false);
-                bool local = main.simulationSpace == UnityEngine.ParticleSystemSimulationSpace.Local;
+                bool local = main.simulationSpace == ParticleSystemSimulationSpace.Local;
                 Transform emitTf = ps.transform;
 
                 // particles alive right after the warm-up are left out; only fresh spawns are tracked
