@@ -320,7 +320,7 @@ namespace MuninMap.Models
                 "[" + F(v.x) + "," + F(v.y) + "," + F(-v.z) + "]";
             Func<Color, string> C = c =>
                 "[" + F(c.r) + "," + F(c.g) + "," + F(c.b) + "," + F(c.a) + "]";
-            Func<Vector3, Light, LightFlicker, Vector3> ToRoot = (axis, l, flicker) =>
+            Func<Vector3, Light, LightFlicker, Vector3> FlickerAxis = (axis, l, flicker) =>
                 toRoot.MultiplyVector(l.transform.parent != null ? l.transform.parent.TransformVector(axis) : axis) * flicker.m_movement;
 
             foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(false))
@@ -340,10 +340,10 @@ namespace MuninMap.Models
                         {
                             if (mesh.isReadable)
                             {
-                                var ns = mesh.vertices; var us = mesh.uv; var ix = mesh.triangles;
-                                var md = new MeshCache.Data { positions = new float[ns.Length * 3] };
-                                for (var i = 0; i < ns.Length; i++) { md.positions[i * 3] = ns[i].x; md.positions[i * 3 + 1] = ns[i].y; md.positions[i * 3 + 2] = ns[i].z; }
-                                if (us != null && us.Length == ns.Length)
+                                var vs = mesh.vertices; var us = mesh.uv; var ix = mesh.triangles;
+                                var md = new MeshCache.Data { positions = new float[vs.Length * 3] };
+                                for (var i = 0; i < vs.Length; i++) { md.positions[i * 3] = vs[i].x; md.positions[i * 3 + 1] = vs[i].y; md.positions[i * 3 + 2] = vs[i].z; }
+                                if (us != null && us.Length == vs.Length)
                                 {
                                     md.uvs = new float[us.Length * 2];
                                     for (var i = 0; i < us.Length; i++) { md.uvs[i * 2] = us[i].x; md.uvs[i * 2 + 1] = us[i].y; }
@@ -395,9 +395,9 @@ namespace MuninMap.Models
                      .Prop("amount", fl.m_flickerIntensity, 3)
                      .Prop("speed", fl.m_flickerSpeed, 3)
                      .Key("axes").BeginArray()
-                     .Raw(V3(ToRoot(Vector3.right, light, fl)))
-                     .Raw(V3(ToRoot(Vector3.up, light, fl)))
-                     .Raw(V3(ToRoot(Vector3.forward, light, fl)))
+                     .Raw(V3(FlickerAxis(Vector3.right, light, fl)))
+                     .Raw(V3(FlickerAxis(Vector3.up, light, fl)))
+                     .Raw(V3(FlickerAxis(Vector3.forward, light, fl)))
                      .End().End();
                 }
                 outList.Add(j.End().ToString());
@@ -408,15 +408,15 @@ namespace MuninMap.Models
 
         // The variant of the item a renderer belongs to, or 0 when it belongs to none of the
         // items that have variants.
-        private static int StyleOf(VisEquipment ve, Renderer r, Func<string, int> V)
+        private static int StyleOf(VisEquipment ve, Renderer r, Func<string, int> variantOf)
         {
             // Only shoulder, left and leftBack items carry variants, matching the variant calls in
             // Make.
             Func<GameObject, bool> In = g => g != null && r.transform.IsChildOf(g.transform);
             Func<List<GameObject>, bool> InAny = l => { if (l != null) foreach (var g in l) if (In(g)) return true; return false; };
-            if (InAny(ve.m_shoulderItemInstances)) return V("shoulder");
-            if (In(ve.m_leftItemInstance)) return V("left");
-            if (In(ve.m_leftBackItemInstance)) return V("leftBack");
+            if (InAny(ve.m_shoulderItemInstances)) return variantOf("shoulder");
+            if (In(ve.m_leftItemInstance)) return variantOf("left");
+            if (In(ve.m_leftBackItemInstance)) return variantOf("leftBack");
             return 0;
         }
 
@@ -465,9 +465,8 @@ namespace MuninMap.Models
 
         private static void Make(string id, Spec spec)
         {
-            // This local F, used for the manifest, turns a texture name into its URI, or "" when
-            // there is none.
-            string F(string bui) { return Tex(bui) ?? ""; }
+            // For the manifest: a texture name's URI, or "" when there is none.
+            string UriOf(string tex) { return Tex(tex) ?? ""; }
             int ItemIndex(string slot)
             {
                 string item;
@@ -488,7 +487,7 @@ namespace MuninMap.Models
             var baked = new List<Mesh>();
             try
             {
-                var e = new GlbWriter();
+                var writer = new GlbWriter();
                 var res = new PrefabExporter.Result();
                 // Which sheet a body piece was textured from, so the viewer tints it per player.
                 // A sheet that is not known is given as nothing rather than guessed at.
@@ -496,11 +495,11 @@ namespace MuninMap.Models
                 var parts = 0;
                 var skipped = new List<string>();
                 var untextured = new List<string>();
-                var want = new List<string>();
-                var wantM = new List<string>();
+                var wantMeshes = new List<string>();
+                var wantMats = new List<string>();
                 var glowReport = new List<string>();
                 var effects = new List<string>();
-                var doFires = new List<string>();
+                var weaponGlows = new List<string>();
                 var partList = new List<string>();
                 var resized = new List<string>();
                 // Network init is switched off only for this Instantiate; the finally clears it
@@ -610,18 +609,18 @@ namespace MuninMap.Models
                         {
                             var v0 = mesh.vertices;
                             if (v0 == null || v0.Length == 0) return float.MaxValue;
-                            var sampled = m.MultiplyPoint3x4(v0[0]);
-                            var max = sampled;
+                            var min = m.MultiplyPoint3x4(v0[0]);
+                            var max = min;
                             // About 200 vertices are sampled: with 1000 vertices every fifth is
                             // read, and with fewer than 200 every one.
                             for (var i = 1; i < v0.Length; i += Math.Max(1, v0.Length / 200))
                             {
                                 var w = m.MultiplyPoint3x4(v0[i]);
-                                sampled = Vector3.Min(sampled, w);
+                                min = Vector3.Min(min, w);
                                 max = Vector3.Max(max, w);
                             }
-                            var size = (max - sampled).magnitude;
-                            var off = haveCentre ? ((sampled + max) * 0.5f - centre).magnitude : 0f;
+                            var size = (max - min).magnitude;
+                            var off = haveCentre ? ((min + max) * 0.5f - centre).magnitude : 0f;
                             // Without a body centre only the size check counts.
                             return (size < 0.03f || size > 1.5f ? 100f : 0f) + off;
                         }
@@ -649,7 +648,7 @@ namespace MuninMap.Models
                             var r = mk != null ? MeshCache.Load(Dir, mk) : null;
                             if (r == null)
                             {
-                                if (mk != null && !want.Contains(mk)) want.Add(mk);
+                                if (mk != null && !wantMeshes.Contains(mk)) wantMeshes.Add(mk);
                                 skipped.Add(name + ": locked mesh" + (mk != null ? " (fetching)" : ""));
                                 continue;
                             }
@@ -792,7 +791,7 @@ namespace MuninMap.Models
                         if (mat != null && !mask)
                         {
                             var sn = ""; try { sn = mat.shader != null ? mat.shader.name.ToLowerInvariant() : ""; } catch { }
-                            var ct = Saved(mat, "#_Cutoff", wantM);
+                            var ct = Saved(mat, "#_Cutoff", wantMats);
                             // Scalar values are asked for with "#" before the property name and
                             // come back in the red channel.
                             if (ct.HasValue && ct.Value.r > 0.01f && !sn.Contains("standard")) mask = true;
@@ -884,27 +883,27 @@ namespace MuninMap.Models
                             else if (HasAnyColourMap(mat)) untextured.Add(name + "/" + mat.name + TexSlots(mat));
                             else
                             {
-                                var c = Saved(mat, "_Color", wantM);
+                                var c = Saved(mat, "_Color", wantMats);
                                 if (c.HasValue) { prim.r = c.Value.r; prim.g = c.Value.g; prim.b = c.Value.b; }
                                 prim.name = "munin_plain";
                             }
                         }
                         else if (sheet == null) untextured.Add(name + "/no material");}
-                        Glow(prim, mat, res, glowReport, wantM);
-                        WeaponGlow(prim, mat, doFires, wantM);
-                        e.Add(prim);
+                        Glow(prim, mat, res, glowReport, wantMats);
+                        WeaponGlow(prim, mat, weaponGlows, wantMats);
+                        writer.Add(prim);
                     }
                 }
 
                 // Particle systems and lights, laid out the same way in the character's space.
-                try { Effects(go, toRoot, effects, res, wantM, want); }
+                try { Effects(go, toRoot, effects, res, wantMats, wantMeshes); }
                 catch (Exception ex) { skipped.Add("effects: " + ex.Message); }
 
                 // With no parts nothing is written and the missing lists are left as they were, so
                 // each Json call queues the id again.
-                if (e.Count == 0) return;
+                if (writer.Count == 0) return;
                 float[] bounds;
-                var glb = e.Write("portrait", out bounds);
+                var glb = writer.Write("portrait", out bounds);
                 File.WriteAllBytes(Path.Combine(Dir, GlbName(id)), glb);
 
                 // The sheets a portrait wanted that are not on disk yet.
@@ -914,30 +913,30 @@ namespace MuninMap.Models
                 // Each list replaces the portrait's earlier one, so a remade portrait waits only
                 // on what it still lacks.
                 lock (sync) { if (downloads.Count > 0) missingTex[id] = downloads; else missingTex.Remove(id);
-                    if (want.Count > 0) missingMesh[id] = want; else missingMesh.Remove(id);
-                    if (wantM.Count > 0) missingMat[id] = wantM; else missingMat.Remove(id); }
+                    if (wantMeshes.Count > 0) missingMesh[id] = wantMeshes; else missingMesh.Remove(id);
+                    if (wantMats.Count > 0) missingMat[id] = wantMats; else missingMat.Remove(id); }
 
                 var j = new JsonWriter(512);
                 j.BeginObject().Prop("glb", GlbName(id))
                  .Prop("skinColor", Players.Hex(spec.skin))
                  .Prop("hairColor", Players.Hex(spec.hair));
-                j.Key("body").BeginObject().Prop("skin", F(bodyTex)).Prop("chest", F(chestTex)).Prop("legs", F(legsTex)).End();
+                j.Key("body").BeginObject().Prop("skin", UriOf(bodyTex)).Prop("chest", UriOf(chestTex)).Prop("legs", UriOf(legsTex)).End();
                 j.Key("bounds").BeginArray();
                 foreach (var f in bounds) j.Value(f, 3);
                 j.End();
                 // True only when no texture, mesh or material is still to be fetched.
-                j.Prop("textures", downloads.Count == 0 && want.Count == 0 && wantM.Count == 0).Prop("parts", parts);
+                j.Prop("textures", downloads.Count == 0 && wantMeshes.Count == 0 && wantMats.Count == 0).Prop("parts", parts);
                 j.Key("skipped").BeginArray(); foreach (var s in skipped) j.Value(s); j.End();
                 j.Key("untextured").BeginArray(); foreach (var s in untextured) j.Value(s); j.End();
                 j.Key("glow").BeginArray(); foreach (var s in glowReport) j.Value(s); j.End();
                 j.Key("partList").BeginArray(); foreach (var s in partList) j.Value(s); j.End();
                 j.Key("resized").BeginArray(); foreach (var s in resized) j.Value(s); j.End();
                 j.Key("effects").BeginArray(); foreach (var s in effects) j.Raw(s); j.End();
-                j.Key("weaponGlow").BeginArray(); foreach (var s in doFires) j.Raw(s); j.End();
+                j.Key("weaponGlow").BeginArray(); foreach (var s in weaponGlows) j.Raw(s); j.End();
                 j.End();
                 File.WriteAllText(InfoPath(id), j.ToString());
                 if (MuninConfig.DEBUG) ZLog.Log("MuninMap: portrait " + id + ": " + parts + " parts in " + sw.ElapsedMilliseconds + " ms, " +
-                    downloads.Count + " textures and " + want.Count + " meshes to fetch, " + skipped.Count + " left out, " + untextured.Count + " untextured");
+                    downloads.Count + " textures and " + wantMeshes.Count + " meshes to fetch, " + skipped.Count + " left out, " + untextured.Count + " untextured");
             }
             finally { if (go != null) UnityEngine.Object.DestroyImmediate(go); foreach (var m in baked) UnityEngine.Object.DestroyImmediate(m); }
         }
