@@ -285,20 +285,19 @@ namespace MuninMap.Models
                 var saved = Saved(mat, "_EmissionColor", wantMats);
                 if (saved.HasValue) col = saved.Value; else { try { col = mat.GetColor("_EmissionColor"); } catch { } }
                 var sh = ""; try { sh = mat.shader != null ? mat.shader.name : ""; } catch { }
-                var report = Mathf.Max(col.r, Mathf.Max(col.g, col.b));
+                var peak = Mathf.Max(col.r, Mathf.Max(col.g, col.b));
                 // Listed in the report when a channel reaches 0.02 or there is a map, even if the
                 // checks below then drop it.
-                if (report >= 0.02f || map != null) glowReport.Add(mat.name + " [" + sh + "] colour " +
+                if (peak >= 0.02f || map != null) glowReport.Add(mat.name + " [" + sh + "] colour " +
                     col.r.ToString("0.##") + "," + col.g.ToString("0.##") + "," + col.b.ToString("0.##") +
                     (map != null ? " map " + map : "") + (keyword ? " on" : kw != null && kw.Length > 0 ? " off(" + string.Join(" ", kw) + ")" : ""));
                 if (col.r < 0.02f && col.g < 0.02f && col.b < 0.02f) return;
                 // A Standard material with its emission keyword off does not glow.
                 if (sh == "Standard" && kw != null && !keyword) return;
 
-                var g = Mathf.Max(col.r, Mathf.Max(col.g, col.b));
                 // The brightest channel is brought down to 1 and the others keep their ratio, e.g.
                 // (2, 1, 0.5) becomes (1, 0.5, 0.25).
-                if (g > 1f) { col.r /= g; col.g /= g; col.b /= g; }
+                if (peak > 1f) { col.r /= peak; col.g /= peak; col.b /= peak; }
                 if (map != null)
                 {
                     if (!res.wants.Contains(map)) res.wants.Add(map);
@@ -638,7 +637,7 @@ namespace MuninMap.Models
                             // A mesh the game has not kept readable is taken from the cache, and
                             // asked for from the game when it is not there yet.
                             int vc = 0, sc = 0, ic = 0;
-                            try { vc = (int)smesh.vertexCount; sc = smesh.subMeshCount; } catch { }
+                            try { vc = smesh.vertexCount; sc = smesh.subMeshCount; } catch { }
                             try { ic = (int)smesh.GetIndexCount(0); } catch { }
                             // The cache key is the name, vertex count, sub-mesh count and first
                             // sub-mesh's index count; an unnamed or empty mesh has no key and can
@@ -731,12 +730,10 @@ namespace MuninMap.Models
 
                     // Normals go through the inverse transpose and are renormalised. Z is negated
                     // for glTF, so the winding is reversed unless the matrix mirrors already.
-                    var m44 = rootFromLocal;
-                    var inv = m44.inverse;
                     // The inverse transpose keeps normals perpendicular to the surface under
                     // non-uniform scale.
-                    var nmat = inv.transpose;
-                    var flip = m44.determinant < 0f;
+                    var nmat = rootFromLocal.inverse.transpose;
+                    var flip = rootFromLocal.determinant < 0f;
                     var ec = v.Length;
                     var pos = new float[ec * 3];
                     // Normals and UVs whose counts differ from the vertex count are dropped rather
