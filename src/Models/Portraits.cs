@@ -78,16 +78,17 @@ namespace MuninMap.Models
             }
 
             var left = Shared("left");
-            // The left hand decides first: a torch there gives stance 6, any other left item its
-            // own animation state. With neither hand filled the stance is 0.
-            if (left != null) return left.m_itemType == ItemDrop.ItemData.ItemType.Torch ? 6 : (int)left.m_animationState;
+            // The left hand decides first: a torch there gives the left-torch stance, any other left
+            // item its own animation state. With neither hand filled the stance is 0.
+            if (left != null) return left.m_itemType == ItemDrop.ItemData.ItemType.Torch
+                ? (int)ItemDrop.ItemData.AnimationState.LeftTorch : (int)left.m_animationState;
             var right = Shared("right");
             return right == null ? 0 : (int)right.m_animationState;
         }
 
         // Cheap - builds the spec and returns its key, queueing the portrait when it has not
         // been made yet.
-        public static string Id(Live.Players.Look look, Func<string, string> gearOf, Func<string, int> variantOf)
+        public static string Id(Players.Look look, Func<string, string> gearOf, Func<string, int> variantOf)
         {
             // The "p13|" prefix and every field after it feed the key hash, so changing the
             // prefix, a separator or the field order gives every player a new key and leaves the
